@@ -1294,7 +1294,7 @@ namespace MelriMex
                 int hostBits = 0;
                 for (; hostBits < 32; hostBits++)
                 {
-                    UInt32 alignMask = (UInt32) (0xFFFFFFFF ^ ((1 << (hostBits + 1)) - 1));
+                    UInt32 alignMask = (UInt32) (0xFFFFFFFF ^ ((1ul << (hostBits + 1)) - 1));
                     if ((from & alignMask) != from)
                     {
                         break;
@@ -1303,8 +1303,8 @@ namespace MelriMex
 
                 for (int bits = hostBits; bits >= 0; bits--)
                 {
-                    UInt32 netMask = UInt32.MaxValue ^ ((1u << bits) - 1u);
-                    UInt32 last = (from & netMask) | ((1u << bits) - 1u);
+                    UInt32 netMask = (UInt32) (UInt32.MaxValue ^ ((1ul << bits) - 1ul));
+                    UInt32 last = (from & netMask) | (UInt32) ((1ul << bits) - 1ul);
                     if (last <= to)
                     {
                         Log.dl(channel, String.Format("net:{0} mask:{1}", uintToIp(from), uintToIp(netMask)));
