@@ -338,7 +338,7 @@ namespace MelriMex
             {
                 Local.save(key, null);
             }
-            deleteCert(siteKey());
+            deleteCert(mName);
         }
 
         private string encode(String s)
