@@ -35,10 +35,6 @@ namespace Windows.Security.Cryptography.DataProtection
 
 		public DataProtectionProvider(string protectionDescriptor)
 		{
-			if (Encoding.UTF8.GetByteCount(protectionDescriptor) > ushort.MaxValue)
-			{
-				throw new ArgumentException("the protection descriptor is too long", nameof(protectionDescriptor));
-			}
 			mDescriptor = protectionDescriptor;
 		}
 
