@@ -149,12 +149,8 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
 		public static byte[] ToArray(this IBuffer source, uint sourceIndex, int count)
 		{
-			if (sourceIndex + (long)count > source.Length)
-			{
-				throw new ArgumentException("past the buffer's length");
-			}
 			var bytes = new byte[count];
-			Array.Copy(of(source).mData, sourceIndex, bytes, 0, count);
+			source.CopyTo(sourceIndex, bytes, 0, count);
 			return bytes;
 		}
 
@@ -185,12 +181,17 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
 		public static void CopyTo(this IBuffer source, uint sourceIndex, byte[] destination, int destinationIndex, int count)
 		{
-			Array.Copy(source.ToArray(sourceIndex, count), 0, destination, destinationIndex, count);
+			if (sourceIndex + (long)count > source.Length)
+			{
+				throw new ArgumentException("past the buffer's length");
+			}
+			Array.Copy(of(source).mData, sourceIndex, destination, destinationIndex, count);
 		}
 
+		// The destination's Length is left as it is; its callers set it.
 		public static void CopyTo(this IBuffer source, uint sourceIndex, IBuffer destination, uint destinationIndex, uint count)
 		{
-			source.ToArray(sourceIndex, (int)count).CopyTo(0, destination, destinationIndex, (int)count);
+			source.CopyTo(sourceIndex, of(destination).mData, (int)destinationIndex, (int)count);
 		}
 	}
 }
