@@ -482,7 +482,7 @@ namespace MelriMex
                    "\t\t:session_id ()\n" +
                    "\t)\n" +
                    "\t:RequestData (\n" +
-                   "\t\t:client_type ((\"TRAC\")\n" +
+                   "\t\t:client_type (\"TRAC\")\n" +
                    "\t\t:auth_session_id (" + session_id + ")\n" +
                    "\t\t:user_input (" + encode(response) + ")\n" +
                    "\t)\n" +

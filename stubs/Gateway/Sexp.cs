@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Gateway
 {
-	/// <summary>A node "(name :attr (child) ...)"; an unquoted name runs until whitespace or ')'.</summary>
+	/// <summary>A node "(name :attr (child) ...)"; an unquoted name runs until whitespace, '(' or ')'.</summary>
 	internal sealed class SNode
 	{
 		public string Name = "";
@@ -57,7 +57,7 @@ namespace Gateway
 			else
 			{
 				int start = i;
-				while (i < s.Length && s[i] != ')' && !IsSpace(s[i]))
+				while (i < s.Length && s[i] != '(' && s[i] != ')' && !IsSpace(s[i]))
 					i++;
 				node.Name = s.Substring(start, i - start);
 			}
