@@ -751,7 +751,10 @@ namespace MelriMex
                 password = promptUser(channel, loader.GetString("ENTER_CERT_PASSWORD"), loader.GetString("PASSWORD"), null, true, false);
             }
 
-            renewP12(channel, server, name + ".p12", password);
+            if (!renewP12(channel, server, name + ".p12", password))
+            {
+                return null;
+            }
             return importP12(channel, name + ".p12", password);
         }
 
@@ -858,7 +861,7 @@ namespace MelriMex
             return getCert(response);
         }
 
-        private void renewP12(VpnChannel channel, string server, string p12, string password)
+        private bool renewP12(VpnChannel channel, string server, string p12, string password)
         {
             Byte[] current = Local.getFileBuffer(p12).ToArray();
             Byte[] renewed = renewCert(channel, server, current, password);
@@ -868,6 +871,7 @@ namespace MelriMex
                 StorageFile file = AsyncHelper.it<StorageFile>(Local.folder().CreateFileAsync(p12, CreationCollisionOption.ReplaceExisting));
                 FileIO.WriteBytesAsync(file, renewed).AsTask().Wait();
             }
+            return renewed != null;
         }
 
         public Certificate importP12FromB64(VpnChannel channel, string p12_b64, string p12_password)

@@ -463,6 +463,11 @@ namespace Gateway
 							log = "CN=" + Cn(old) + " not from this CA -> error_code 2";
 							return ":error_code (2)";
 						}
+						if (old.NotAfter > DateTime.Now.AddDays(s.CertRenewalThresholdDays))
+						{
+							log = "CN=" + Cn(old) + " not due for renewal -> error_code 3";
+							return ":error_code (3)";
+						}
 						string user = Cn(old);
 						log = "CN=" + user + " -> new certificate";
 						return ":error_code (0) :binary " + SNode.Q(ReversedHex(IssueClientPkcs12(user, password)));

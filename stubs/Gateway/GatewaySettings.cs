@@ -11,7 +11,7 @@ namespace Gateway
 		public string To { get; set; }
 	}
 
-	/// <summary>The gateway's settings file (gateway.json); read at each request, so they may be changed while it runs.</summary>
+	/// <summary>The gateway's settings file (gateway.json), read at start; a test may change them in memory while it runs.</summary>
 	public sealed class GatewaySettings
 	{
 		public int Port { get; set; } = 4433;

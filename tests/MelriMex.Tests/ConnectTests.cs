@@ -102,6 +102,13 @@ namespace MelriMex.Tests
 				Assert.True(c.IsStarted, c.ErrorMessage);
 				string folder = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
 				Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "Certificates")).Length);
+				Platform.run(c, VpnEventKind.Disconnect);
+
+				// The gateway refuses a renewal before its own threshold: no notice, the certificate is kept.
+				p.Gateway.Settings.CertRenewalThresholdDays = 10;
+				c = p.connect("y\n", "auth=\"u\"");
+				Assert.True(c.IsStarted, c.ErrorMessage);
+				Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "Certificates")).Length);
 
 				// Another gateway under the same name erases the site, its PKCS#12 file included.
 				Assert.True(File.Exists(Path.Combine(folder, p.Site + ".p12")));
