@@ -18,7 +18,7 @@ namespace MelriMex
         internal const uint MTU				    = 1396;
         internal const uint MIN_IP_HDR_LEN      = 20;
         internal const uint MAX_IP_PACKET       = 65536;
-        internal const uint MAX_PENDING_FRAME   = MAX_IP_PACKET + 8;
+        internal const uint MAX_PENDING_FRAME   = MAX_IP_PACKET + CccSession.SNX_HEADER_LEN;
         internal const UInt16 IP_MF		        = 0x2000;
         internal const UInt16 IP_DF		        = 0x4000;
         internal const int RESOLVE_ERROR        = unchecked((int)0x80072AF9);
@@ -58,7 +58,7 @@ namespace MelriMex
 						routeScope,
 						nameScope,
 						MTU,
-						MTU + 8,
+						MTU + CccSession.SNX_HEADER_LEN,
                         ccc.mOptimizeForLowCostNetwork,
 						socket,
 						null);
@@ -167,13 +167,13 @@ namespace MelriMex
 			        // Every frame starts with a big-endian payload length and a type: 2 marks an
 			        // IP frame, 1 an XML control frame.
 			        writer.Write(fixByteOrder(buffer.Buffer.Length));
-			        writer.Write(fixByteOrder(2));
+			        writer.Write(fixByteOrder(CccSession.SNX_DATA));
 			        writer.Write(buffer.Buffer.ToArray());
 			        writer.Flush();
 					
 			        // Length is set explicitly because writing through the stream is not relied on
 			        // to update the buffer length; 8 covers the two header words.
-			        encapPacket.Buffer.Length = 8 + buffer.Buffer.Length;
+			        encapPacket.Buffer.Length = CccSession.SNX_HEADER_LEN + buffer.Buffer.Length;
 			        encapulatedPackets.Append(encapPacket);
 			    }
 			}
@@ -227,11 +227,11 @@ namespace MelriMex
                     // The length written is the string's char count while the body is UTF-8 bytes;
                     // these agree only for ASCII text.
                     writer.Write(fixByteOrder((uint)hello.Length));
-                    writer.Write(fixByteOrder(1));
+                    writer.Write(fixByteOrder(CccSession.SNX_CONTROL));
                     writer.Write(ASCIIEncoding.UTF8.GetBytes(hello));
                     writer.Flush();
 					
-                    encapPacket.Buffer.Length = (uint)(8 + hello.Length);
+                    encapPacket.Buffer.Length = (uint)(CccSession.SNX_HEADER_LEN + hello.Length);
                     controlPacketsToSend.Append(encapPacket);
 			    }
 
@@ -241,17 +241,17 @@ namespace MelriMex
                 //
                 // Fast path: the buffer holds exactly one whole IP frame that fits the MTU
                 //
-                if (ccc.mReadingHeader && ccc.mPendingFrame.Length == 0 && srcEnd > 8)
+                if (ccc.mReadingHeader && ccc.mPendingFrame.Length == 0 && srcEnd > CccSession.SNX_HEADER_LEN)
                 {
-                    uint dataLen = srcEnd - 8;
+                    uint dataLen = srcEnd - CccSession.SNX_HEADER_LEN;
                     uint frameLen = readUint(encapBuffer.Buffer.ToArray(0, 4));
                     uint frameType = readUint(encapBuffer.Buffer.ToArray(4, 4));
                     // Only a type-2 frame whose declared length equals the rest of the buffer and
                     // fits the MTU is passed straight through; anything else goes through the
                     // general reassembly loop below.
-                    if (frameLen <= VpnPlugIn.MTU && frameLen == dataLen && frameType == 2)
+                    if (frameLen <= VpnPlugIn.MTU && frameLen == dataLen && frameType == CccSession.SNX_DATA)
                     {
-                        byte[] packetBytes = encapBuffer.Buffer.ToArray(8, (int)dataLen);
+                        byte[] packetBytes = encapBuffer.Buffer.ToArray(CccSession.SNX_HEADER_LEN, (int)dataLen);
                         VpnPacketBuffer decapPacket;
                         channel.RequestVpnPacketBuffer(VpnDataPathType.Receive, out decapPacket);
                         packetBytes.CopyTo(decapPacket.Buffer);
@@ -322,15 +322,15 @@ namespace MelriMex
 			                // The completed frame still carries its 8-byte header, so the payload
 			                // starts at offset 8; a pending frame reaches here only after a header
 			                // with a nonzero length, so this never underflows.
-			                uint payloadLen = ccc.mPendingFrame.Length - 8;
+			                uint payloadLen = ccc.mPendingFrame.Length - CccSession.SNX_HEADER_LEN;
 			                switch (ccc.mPendingFrameType)
 			                {
-			                    case 1:
+			                    case CccSession.SNX_CONTROL:
 			                    {
 									// XML frame
 									
 									byte [] frameBytes = new byte[payloadLen];
-									ccc.mPendingFrame.CopyTo(8, frameBytes, 0, frameBytes.Length);
+									ccc.mPendingFrame.CopyTo(CccSession.SNX_HEADER_LEN, frameBytes, 0, frameBytes.Length);
                                     String frame = Encoding.UTF8.GetString(frameBytes, 0, frameBytes.Length);
 									Log.vl(channel, frame);
 									//
@@ -352,7 +352,7 @@ namespace MelriMex
 			                        break;
 			                    }
 
-			                    case 2:
+			                    case CccSession.SNX_DATA:
 			                    {
 			                        //
 			                        // IP frame
@@ -362,7 +362,7 @@ namespace MelriMex
 			                        //     IP header and SNX header go in each fragment.
 			                        //
 
-			                        uint iphlen = (uint)(ccc.mPendingFrame.GetByte(8) & 0xF) << 2;
+			                        uint iphlen = (uint)(ccc.mPendingFrame.GetByte(CccSession.SNX_HEADER_LEN) & 0xF) << 2;
 
 			                        // 
 			                        // keep track of how much data we've bundled into an outbound packet 
@@ -418,7 +418,7 @@ namespace MelriMex
 			                            // The shared header in the pending frame is rewritten in
 			                            // place before each copy, so every fragment gets its own
 			                            // length, offset, flags and checksum.
-			                            fixIpHeader(ccc.mPendingFrame, 8, iphlen, fragOffset, fragLen, isLast);
+			                            fixIpHeader(ccc.mPendingFrame, CccSession.SNX_HEADER_LEN, iphlen, fragOffset, fragLen, isLast);
 
 			                            VpnPacketBuffer decapPacket;
 			                            channel.RequestVpnPacketBuffer(VpnDataPathType.Receive, out decapPacket);
@@ -429,13 +429,13 @@ namespace MelriMex
 			                            // Copy the IP header ...
 			                            //
                                         Log.tl(channel, "Decapsulate: copying IP header " + iphlen);
-                                        bufferAppend(decapPacket.Buffer, ccc.mPendingFrame, 8, iphlen);
+                                        bufferAppend(decapPacket.Buffer, ccc.mPendingFrame, CccSession.SNX_HEADER_LEN, iphlen);
 			                            
 			                            //
 			                            // Copy the IP fragment.
 			                            //
                                         Log.tl(channel, "Decapsulate: copying IP fragment " + fragLen + " from offset " + fragOffset);
-                                        bufferAppend(decapPacket.Buffer, ccc.mPendingFrame, 8 + iphlen + fragOffset, fragLen);
+                                        bufferAppend(decapPacket.Buffer, ccc.mPendingFrame, CccSession.SNX_HEADER_LEN + iphlen + fragOffset, fragLen);
                                         
 			                            if (Log.isT())
 			                            {
@@ -501,12 +501,12 @@ namespace MelriMex
 				
 				BinaryWriter writer = new BinaryWriter(keepAlivePacket.Buffer.AsStream());
 				writer.Write(fixByteOrder((uint)keepAlive.Length));
-				writer.Write(fixByteOrder(1));
+				writer.Write(fixByteOrder(CccSession.SNX_CONTROL));
                 byte[] bytes = Encoding.UTF8.GetBytes(keepAlive);
 				writer.Write(bytes);
                 writer.Flush();
 								
-				keepAlivePacket.Buffer.Length = (uint)(8 + bytes.Length);
+				keepAlivePacket.Buffer.Length = (uint)(CccSession.SNX_HEADER_LEN + bytes.Length);
 			}
 		    catch (Exception x)
 			{
