@@ -1025,7 +1025,7 @@ namespace MelriMex
                 {
                     if (!socket.ConnectAsync(new HostName(mServer), mPort, SocketProtectionLevel.Ssl).AsTask().Wait(mTimeout))
                     {
-                        throw new COMException(loader.GetString("CONN_TIMEOUT"), -2147014836 /* WSAETIMEDOUT */);
+                        throw new COMException(loader.GetString("CONN_TIMEOUT"), VpnPlugIn.CONNECT_ERROR);
                     }
                     return true;
                 }
@@ -1045,7 +1045,7 @@ namespace MelriMex
 
             if (!socket.ConnectAsync(new HostName(mServer), mPort, SocketProtectionLevel.Ssl).AsTask().Wait(mTimeout))
             {
-                throw new COMException(loader.GetString("CONN_TIMEOUT"), -2147014836 /* WSAETIMEDOUT */);
+                throw new COMException(loader.GetString("CONN_TIMEOUT"), VpnPlugIn.CONNECT_ERROR);
             }
             return false;
         }
