@@ -1254,7 +1254,7 @@ namespace MelriMex
 
             sessionId = responseData.getSet("session_id").asString();
             mActiveKeyExpiration = DateTime.UtcNow.AddSeconds(Convert.ToDouble(responseData.getSet("active_key_timeout").asString()));
-            mReauthTime = mActiveKeyExpiration.AddSeconds(-(double) REAUTH_PERIOD);
+            mReauthTime = mActiveKeyExpiration.AddSeconds(-REAUTH_PERIOD);
             mActiveKey = decode(responseData.getSet("active_key").asString());
             mSessionId = sessionId;
 
@@ -1724,7 +1724,7 @@ namespace MelriMex
             List<String> newChain = new List<String>();
 
             newChain.Add(chain);
-            var interChain = (IReadOnlyList<Certificate>) info.ServerIntermediateCertificates; // To keep reference
+            var interChain = info.ServerIntermediateCertificates; // To keep reference
 
             foreach (Certificate cert in interChain)
             {

@@ -228,7 +228,7 @@ namespace MelriMex
                     // these agree only for ASCII text.
                     writer.Write(fixByteOrder((uint)hello.Length));
                     writer.Write(fixByteOrder(CccSession.SNX_CONTROL));
-                    writer.Write(ASCIIEncoding.UTF8.GetBytes(hello));
+                    writer.Write(Encoding.UTF8.GetBytes(hello));
                     writer.Flush();
 					
                     encapPacket.Buffer.Length = (uint)(CccSession.SNX_HEADER_LEN + hello.Length);
