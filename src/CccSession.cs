@@ -242,12 +242,12 @@ namespace MelriMex
                 mActiveKey = siteLoad(ACTIVEKEY);
                 mSessionId = siteLoad(SESSIONID);
 
-                String go = siteLoad(ACTIVEKEYEXPIRATION);
-                if (go != null)
+                String expiration = siteLoad(ACTIVEKEYEXPIRATION);
+                if (expiration != null)
                 {
-                    long timerTicks = Int64.Parse(go);
-                    mActiveKeyExpiration = EPOCH.AddSeconds(timerTicks);
-                    mReauthTime = EPOCH.AddSeconds(timerTicks - REAUTH_PERIOD);
+                    long expirationSeconds = Int64.Parse(expiration);
+                    mActiveKeyExpiration = EPOCH.AddSeconds(expirationSeconds);
+                    mReauthTime = EPOCH.AddSeconds(expirationSeconds - REAUTH_PERIOD);
                 }
 
                 mOfficeMode = siteLoad(OFFICEMODE);
@@ -1666,23 +1666,23 @@ namespace MelriMex
             // The IBuffer seems to be DER
             Byte[] der = cert.GetCertificateBlob().ToArray();
 
-            UInt32 cut1=0;
+            UInt32 off=0;
             UInt32 len;
 
-            cut1 = skipTLV(der, cut1, true, out len);   // Certificate
-            cut1 = skipTLV(der, cut1, true, out len);   // TBSCertificate
-            if (der[cut1]==0xA0)
+            off = skipTLV(der, off, true, out len);   // Certificate
+            off = skipTLV(der, off, true, out len);   // TBSCertificate
+            if (der[off]==0xA0)
             {
-                cut1 = skipTLV(der, cut1, false, out len);  // version
+                off = skipTLV(der, off, false, out len);  // version
             }
-            cut1 = skipTLV(der, cut1, false, out len);  // serial number
-            cut1 = skipTLV(der, cut1, false, out len);  // signature
-            cut1 = skipTLV(der, cut1, false, out len);  // issuer
-            cut1 = skipTLV(der, cut1, false, out len);  // validity
-            cut1 = skipTLV(der, cut1, false, out len);  // subject
-            UInt32 start = cut1;
-            cut1 = skipTLV(der, cut1, false, out len);  // SubjectPublicKeyInfo
-            UInt32 keylen = cut1 - start;
+            off = skipTLV(der, off, false, out len);  // serial number
+            off = skipTLV(der, off, false, out len);  // signature
+            off = skipTLV(der, off, false, out len);  // issuer
+            off = skipTLV(der, off, false, out len);  // validity
+            off = skipTLV(der, off, false, out len);  // subject
+            UInt32 start = off;
+            off = skipTLV(der, off, false, out len);  // SubjectPublicKeyInfo
+            UInt32 keylen = off - start;
             Log.vl(channel, "pubkey at: " + start + " length: " + keylen);
             return Convert.ToBase64String(der, (Int32) start, (Int32) keylen);
         }
@@ -1780,8 +1780,8 @@ namespace MelriMex
             else // Site known, same provisioned CN and FP
             {
                 Certificate oldTop = new Certificate(CryptographicBuffer.DecodeFromBase64String(savedChain[savedChain.Length - 1]));
-                string topPube = getPubkey(channel, info.ServerCertificate);
-                if (topPube == getPubkey(channel, oldTop)) // Same top public key - carry on
+                string topPubkey = getPubkey(channel, info.ServerCertificate);
+                if (topPubkey == getPubkey(channel, oldTop)) // Same top public key - carry on
                 {
                     Log.wl(channel, "verifyServer: Server cert mismatch but same public key");
                     siteSave (CHAIN, save);
