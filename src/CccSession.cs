@@ -143,7 +143,7 @@ namespace MelriMex
         internal bool mLocationAwarenessEnabled;
         internal int mRenewalThreshold = DEFAULT_RENEWAL_THRESHOLD;
 
-        internal Buffer mPendingFrame = new Buffer(VpnPlugIn.MAX_IP_PACKET + SNX_HEADER_LEN);
+        internal Buffer mPendingFrame = new Buffer(VpnPlugIn.MAX_PENDING_FRAME);
         internal UInt32 mPendingFrameType = 0;
         internal UInt32 mMissingLen = SNX_HEADER_LEN;
         internal bool   mReadingHeader = true;
